@@ -1,0 +1,43 @@
+// Stand-in for the Dropbox .NET SDK (not served by the NuGet registry here): the sharing routes PursuitLib calls.
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+using System.Threading.Tasks;
+
+namespace Dropbox.Api.Sharing
+{
+    public class SharedLinkMetadata
+    {
+        [JsonPropertyName("url")]
+        public string Url { get; set; }
+
+        [JsonPropertyName("path_lower")]
+        public string PathLower { get; set; }
+
+        /// <summary>
+        /// The link as a file's link: the stand-in server links files only.
+        /// </summary>
+        public SharedLinkMetadata AsFile => this;
+    }
+
+    public class ListSharedLinksResult
+    {
+        [JsonPropertyName("links")]
+        public List<SharedLinkMetadata> Links { get; set; }
+    }
+
+    public class SharingRoutes
+    {
+        private readonly DropboxClient client;
+
+        internal SharingRoutes(DropboxClient client) { this.client = client; }
+
+        public Task<SharedLinkMetadata> CreateSharedLinkWithSettingsAsync(string path) =>
+            client.CallAsync<SharedLinkMetadata>("sharing/create_shared_link_with_settings", new { path });
+
+        public Task<ListSharedLinksResult> ListSharedLinksAsync(string path) =>
+            client.CallAsync<ListSharedLinksResult>("sharing/list_shared_links", new { path });
+
+        public Task<SharedLinkMetadata> GetSharedLinkMetadataAsync(string url) =>
+            client.CallAsync<SharedLinkMetadata>("sharing/get_shared_link_metadata", new { url });
+    }
+}
