@@ -40,17 +40,17 @@ namespace Dropbox.Api
         }
 
         /// <summary>
-        /// Sends an RPC call, or a content call when a body is given or the route is files/download.
+        /// Sends an RPC call, or a content call when a body is given.
         /// </summary>
         internal async Task<HttpResponseMessage> SendAsync(string route, object arg, Stream body = null)
         {
             var json = JsonSerializer.Serialize(arg);
-            var content = body != null || route == "files/download";
+            var content = body != null;
             var request = new HttpRequestMessage(HttpMethod.Post, "https://" + (content ? "content" : "api") + ".dropboxapi.com/2/" + route);
             if (content)
             {
                 request.Headers.Add("Dropbox-API-Arg", json);
-                request.Content = new StreamContent(body ?? Stream.Null);
+                request.Content = new StreamContent(body);
                 request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
             }
             else request.Content = new StringContent(json, Encoding.UTF8, "application/json");

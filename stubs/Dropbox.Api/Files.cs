@@ -47,7 +47,7 @@ namespace Dropbox.Api.Files
 
         public async Task<DownloadResponse> DownloadAsync(string path)
         {
-            return new DownloadResponse(await client.SendAsync("files/download", new { path }));
+            return new DownloadResponse(await client.SendAsync("files/download", new { path }, Stream.Null));
         }
 
         public Task GetMetadataAsync(string path) => client.SendAsync("files/get_metadata", new { path });
