@@ -40,9 +40,9 @@ namespace Dropbox.Api
         }
 
         /// <summary>
-        /// Sends an RPC call, or a content call when a body is given.
+        /// Sends an RPC call, or a content call when a body is given; a failure throws ApiException with the route's error type.
         /// </summary>
-        internal async Task<HttpResponseMessage> SendAsync(string route, object arg, Stream body = null)
+        internal async Task<HttpResponseMessage> SendAsync<TError>(string route, object arg, Stream body = null)
         {
             var json = JsonSerializer.Serialize(arg);
             var content = body != null;
@@ -55,13 +55,13 @@ namespace Dropbox.Api
             }
             else request.Content = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await http.SendAsync(request);
-            if (!response.IsSuccessStatusCode) throw new ApiException<object>(await response.Content.ReadAsStringAsync());
+            if (!response.IsSuccessStatusCode) throw new ApiException<TError>(await response.Content.ReadAsStringAsync());
             return response;
         }
 
-        internal async Task<T> CallAsync<T>(string route, object arg)
+        internal async Task<T> CallAsync<T, TError>(string route, object arg)
         {
-            using var response = await SendAsync(route, arg);
+            using var response = await SendAsync<TError>(route, arg);
             return JsonSerializer.Deserialize<T>(await response.Content.ReadAsStringAsync());
         }
 

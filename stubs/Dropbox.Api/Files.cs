@@ -1,4 +1,5 @@
 // Stand-in for the Dropbox .NET SDK (not served by the NuGet registry here): the files routes PursuitLib calls.
+// Only the error type that PursuitLib catches is written; the other routes fail with ApiException<object>.
 using Dropbox.Api.FileProperties;
 using System;
 using System.Collections.Generic;
@@ -21,6 +22,8 @@ namespace Dropbox.Api.Files
         }
     }
 
+    public class DownloadError { }
+
     public class DownloadResponse
     {
         private readonly HttpResponseMessage response;
@@ -42,16 +45,16 @@ namespace Dropbox.Api.Files
         public Task UploadAsync(string path, WriteMode mode, bool autorename, DateTime? clientModified, bool mute,
             IEnumerable<PropertyGroup> propertyGroups, bool strictConflict, Stream body)
         {
-            return client.SendAsync("files/upload", new { path, mode = "overwrite" }, body);
+            return client.SendAsync<object>("files/upload", new { path, mode = "overwrite" }, body);
         }
 
         public async Task<DownloadResponse> DownloadAsync(string path)
         {
-            return new DownloadResponse(await client.SendAsync("files/download", new { path }, Stream.Null));
+            return new DownloadResponse(await client.SendAsync<DownloadError>("files/download", new { path }, Stream.Null));
         }
 
-        public Task GetMetadataAsync(string path) => client.SendAsync("files/get_metadata", new { path });
+        public Task GetMetadataAsync(string path) => client.SendAsync<object>("files/get_metadata", new { path });
 
-        public Task DeleteV2Async(string path) => client.SendAsync("files/delete_v2", new { path });
+        public Task DeleteV2Async(string path) => client.SendAsync<object>("files/delete_v2", new { path });
     }
 }

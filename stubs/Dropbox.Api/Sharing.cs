@@ -1,4 +1,5 @@
 // Stand-in for the Dropbox .NET SDK (not served by the NuGet registry here): the sharing routes PursuitLib calls.
+// Only the error type that PursuitLib catches is written; the other routes fail with ApiException<object>.
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
@@ -19,6 +20,8 @@ namespace Dropbox.Api.Sharing
         public SharedLinkMetadata AsFile => this;
     }
 
+    public class SharedLinkError { }
+
     public class ListSharedLinksResult
     {
         [JsonPropertyName("links")]
@@ -32,12 +35,12 @@ namespace Dropbox.Api.Sharing
         internal SharingRoutes(DropboxClient client) { this.client = client; }
 
         public Task<SharedLinkMetadata> CreateSharedLinkWithSettingsAsync(string path) =>
-            client.CallAsync<SharedLinkMetadata>("sharing/create_shared_link_with_settings", new { path });
+            client.CallAsync<SharedLinkMetadata, object>("sharing/create_shared_link_with_settings", new { path });
 
         public Task<ListSharedLinksResult> ListSharedLinksAsync(string path) =>
-            client.CallAsync<ListSharedLinksResult>("sharing/list_shared_links", new { path });
+            client.CallAsync<ListSharedLinksResult, object>("sharing/list_shared_links", new { path });
 
         public Task<SharedLinkMetadata> GetSharedLinkMetadataAsync(string url) =>
-            client.CallAsync<SharedLinkMetadata>("sharing/get_shared_link_metadata", new { url });
+            client.CallAsync<SharedLinkMetadata, SharedLinkError>("sharing/get_shared_link_metadata", new { url });
     }
 }
