@@ -4,6 +4,7 @@ using PursuitLib.IO.RDS.Dbx;
 using PursuitLib.IO.Serialization;
 using PursuitLib.Net;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
@@ -64,13 +65,17 @@ namespace PursuitLib.Tests
         {
             string id;
             using (var writer = new DbxStaticDS(Token, Root())) id = writer.CreateEntry("entry", Xml("shared"));
-            using var ds = RemoteDS.Create("dbxs");
-            Assert.Equal("shared", ds.GetObject(id).Root.Value);
-            Assert.Throws<InvalidOperationException>(() => ds.CreateEntry("entry", Xml("x")));
-            Assert.Throws<InvalidOperationException>(() => ds.UpdateEntry(id, Xml("x")));
-            Assert.Throws<InvalidOperationException>(() => ds.UploadFile(Text("x")));
-            Assert.Throws<InvalidOperationException>(() => ds.UpdateFile(id, Text("x")));
-            Assert.Throws<InvalidOperationException>(() => ds.DeleteEntry(id));
+            foreach (var ds in new[] { RemoteDS.Create("dbxs"), new DbxStaticDS(null, Root()) })
+            {
+                Assert.Equal("shared", ds.GetObject(id).Root.Value);
+                Assert.Throws<InvalidOperationException>(() => ds.CreateEntry("entry", Xml("x")));
+                Assert.Throws<InvalidOperationException>(() => ds.UpdateEntry(id, Xml("x")));
+                Assert.Throws<InvalidOperationException>(() => ds.UploadFile(Text("x")));
+                Assert.Throws<InvalidOperationException>(() => ds.UpdateFile(id, Text("x")));
+                Assert.Throws<InvalidOperationException>(() => ds.DeleteEntry(id));
+                Assert.Throws<InvalidOperationException>(() => ds.DeleteFile(id));
+                ds.Dispose();
+            }
         }
 
         [Fact]
@@ -94,12 +99,16 @@ namespace PursuitLib.Tests
         }
 
         [Fact]
-        public void MissingEntriesFail()
+        public void MissingEntriesAndFilesFail()
         {
             using var dynamicDS = RemoteDS.Create("dbxd", Token, Root());
-            Assert.Throws<RDSException>(() => dynamicDS.GetObject("missing"));
+            Assert.Throws<OfflineException>(() => dynamicDS.GetObject("missing"));
             using var staticDS = RemoteDS.Create("dbxs");
             Assert.Throws<OfflineException>(() => staticDS.GetObject("missing"));
+            using var writableDS = new DbxStaticDS(Token, Root());
+            Assert.False(writableDS.FileExists("missing"));
+            Assert.Throws<KeyNotFoundException>(() => writableDS.DeleteEntry("missing"));
+            Assert.Throws<FileNotFoundException>(() => writableDS.DeleteFile("missing"));
         }
 
         /// <summary>

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 
 namespace PursuitLib.IO.RDS.Dbx
 {
@@ -52,10 +53,10 @@ namespace PursuitLib.IO.RDS.Dbx
             {
                 try
                 {
-                    using var stream = client.Files.DownloadAsync(path).Result.GetContentAsStreamAsync().Result;
+                    using var stream = client.Files.DownloadAsync(path).GetAwaiter().GetResult().GetContentAsStreamAsync().GetAwaiter().GetResult();
                     return new RemoteObject(this, new Uri("rds://" + authToken + "@dbxd." + id), stream);
                 }
-                catch (ApiException<object> e)
+                catch (Exception e) when (e is ApiException<DownloadError> || e is HttpRequestException)
                 {
                     Log.Warn("Unable to download remote DS entry (attempt " + i + "): " + e.Message);
                     i++;

@@ -34,7 +34,7 @@ namespace PursuitLib.IO.RDS.Dbx
             if (dsRoot.EndsWith("/")) dsRoot = dsRoot.Substring(0, dsRoot.Length - 1);
             if (dsRoot.StartsWith("/")) this.dsRoot = dsRoot;
             else this.dsRoot = "/" + dsRoot;
-            this.client = new DropboxClient(authToken, new DropboxClientConfig("DbxStaticDS-Client-" + typeof(DbxStaticDS).GetVersion()?.ToString()));
+            if (authToken != null) this.client = new DropboxClient(authToken, new DropboxClientConfig("DbxStaticDS-Client-" + typeof(DbxStaticDS).GetVersion()?.ToString()));
         }
 
         /// <summary>
@@ -226,9 +226,9 @@ namespace PursuitLib.IO.RDS.Dbx
             {
                 var file = GetPathFromId(id);
                 if (file != null) client.Files.DeleteV2Async(file).Wait();
-                else throw new KeyNotFoundException("No entry with id \"" + id + "\" exists.");
+                else throw new FileNotFoundException("No file with id \"" + id + "\" exists.");
             }
-            else throw new FileNotFoundException("No file with id \"" + id + "\" exists.");
+            else throw new InvalidOperationException("This data store is read-only");
         }
 
         public override void Dispose()
@@ -245,8 +245,12 @@ namespace PursuitLib.IO.RDS.Dbx
 
         private string GetPathFromId(string id)
         {
-            var link = client.Sharing.GetSharedLinkMetadataAsync(GetFileUrl(id).ToString()).Result.AsFile;
-            return link?.PathLower;
+            try
+            {
+                var link = client.Sharing.GetSharedLinkMetadataAsync(GetFileUrl(id).ToString()).GetAwaiter().GetResult().AsFile;
+                return link?.PathLower;
+            }
+            catch (ApiException<SharedLinkError>) { return null; }
         }
 
         private string GetFilePath(string id)
