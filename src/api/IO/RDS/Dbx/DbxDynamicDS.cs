@@ -138,11 +138,11 @@ namespace PursuitLib.IO.RDS.Dbx
             using (var zstream = new DeflateStream(memstream, CompressionMode.Compress, true))
                 IO.IOUtil.CopyStream(stream, zstream);
             memstream.Position = 0;
-            var isr = Guid.NewGuid().ToString();
-            var path = GetFilePath(isr);
+            var id = Guid.NewGuid().ToString();
+            var path = GetFilePath(id);
             UploadFile(path, memstream);
             client.Sharing.CreateSharedLinkWithSettingsAsync(path).Wait();
-            return isr;
+            return id;
         }
 
         /// <summary>

@@ -152,8 +152,7 @@ namespace PursuitLib.IO.RDS.Dbx
                     IO.IOUtil.CopyStream(stream, zstream);
                     zstream.Dispose();
                     memstream.Position = 0;
-                    var isr = Guid.NewGuid();
-                    return UploadNewFile(GetFilePath(isr.ToString()), memstream);
+                    return UploadNewFile(GetFilePath(Guid.NewGuid().ToString()), memstream);
                 }
             }
             else throw new InvalidOperationException("This data store is read-only");
